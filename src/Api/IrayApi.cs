@@ -113,8 +113,8 @@ namespace Daldarix.Raytrace.Iray.Adapter.Api
             string foundPath = Asset.MdlModuleLoadSave.ShaderPathList.FirstOrDefault(shaderSearchPath.Contains);
             if (string.IsNullOrEmpty(foundPath))
             {
-                // For paths under Assets\Materials, the root is cut at the last "shaders" segment.
-                // The returned name is built from the text after the first "shaders" segment.
+                // For paths under Assets\Materials, the root is cut at the last "shaders" segment,
+                // and the returned name is built from the text after that same segment.
                 if (shaderSearchPath.Contains(@"\Assets\Materials"))
                 {
                     var splitSearchPath = shaderSearchPath.Split(new[] { "shaders" }, StringSplitOptions.None);
@@ -122,7 +122,7 @@ namespace Daldarix.Raytrace.Iray.Adapter.Api
                     var keyPath = shaderSearchPath;
                     Asset.MdlModuleLoadSave.ShaderPathList.Add(keyPath);
                     NativeMethods.Api_AddShaderPath(keyPath);
-                    return Path.ChangeExtension(splitSearchPath[1], null).Replace(keyPath, null).Replace(@"\", "/");
+                    return Path.ChangeExtension(splitSearchPath.Last(), null).Replace(keyPath, null).Replace(@"\", "/");
                 }
 
                 string directorypath = Path.GetDirectoryName(shaderSearchPath);
