@@ -205,11 +205,8 @@ namespace Daldarix.Raytrace.Iray.Adapter
         {
             get
             {
-                NativeMethods.RenderTarget_GetToonEdgeColor(Handle, out IntPtr r, out IntPtr g, out IntPtr b);
-                // The native getter returns the channels through pointer-sized out values, which
-                // are converted to integers before becoming floats, so any fractional part of a
-                // channel is lost.
-                return new Color3F((float)(long)r, (float)(long)g, (float)(long)b);
+                NativeMethods.RenderTarget_GetToonEdgeColor(Handle, out float r, out float g, out float b);
+                return new Color3F(r, g, b);
             }
             set 
             {

@@ -410,10 +410,10 @@ namespace Daldarix.Raytrace.Iray.Adapter
         public static extern void RenderTarget_SetToonBaseCanvas(IntPtr renderTarget, [MarshalAs(UnmanagedType.LPStr)]string canvas);
 
         /// <summary>
-        /// Each colour channel comes back as a pointer-sized value, not as a float.
+        /// Each colour channel comes back as a float, as RenderTarget_SetToonEdgeColor sends it.
         /// </summary>
         [DllImport(irayDll, EntryPoint = "RenderTarget_GetToonEdgeColor", CharSet = CharSet.Ansi)]
-        public static extern void RenderTarget_GetToonEdgeColor(IntPtr renderTarget, out IntPtr r, out IntPtr g, out IntPtr b);
+        public static extern void RenderTarget_GetToonEdgeColor(IntPtr renderTarget, out float r, out float g, out float b);
 
         [DllImport(irayDll, EntryPoint = "RenderTarget_SetToonEdgeColor", CharSet = CharSet.Ansi)]
         public static extern void RenderTarget_SetToonEdgeColor(IntPtr renderTarget, Float3 color);

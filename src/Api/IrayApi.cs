@@ -226,12 +226,12 @@ namespace Daldarix.Raytrace.Iray.Adapter.Api
         public ITileSplitter CreateTileSplitter() => new IrayTileSplitter();
 
         /// <summary>
-        /// Iterates over the live list, so a renderer disposed during Cancel would break the
-        /// enumeration.
+        /// Iterates over a copy of the list, so a renderer disposed during Cancel does not break
+        /// the enumeration.
         /// </summary>
         public void CancelAllRenders(bool quickStop)
         {
-            foreach (var renderer in renderers)
+            foreach (var renderer in renderers.ToList())
                 renderer.Cancel(quickStop);
         }
 

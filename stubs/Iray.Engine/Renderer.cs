@@ -14,7 +14,7 @@ namespace Engine
     /// </summary>
     public class Renderer : IDisposable
     {
-        private const int IterationMilliseconds = 10;
+        private const int IterationMilliseconds = 50;
         private const int DefaultMaxSamples = 100;
 
         [DllImport("Iray.Engine.dll", CharSet = CharSet.Ansi)]
