@@ -88,11 +88,11 @@ namespace Daldarix.Common.Graphics.Geometry
 
                 for (int i = 0; i < element.Count; i++)
                 {
-                    var values = (reader.ReadLine() ?? throw new InvalidDataException($"{path} ends early"))
-                        .Split(' ', StringSplitOptions.RemoveEmptyEntries)
-                        .Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
-                    float Value(string name) => values[properties.IndexOf(name)];
-                    var indices = values.Skip(1).Take(values.Length > 0 ? (int)values[0] : 0).Select(x => (int)x).ToList();
+                    var words = (reader.ReadLine() ?? throw new InvalidDataException($"{path} ends early"))
+                        .Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                    float Value(string name) => float.Parse(words[properties.IndexOf(name)], CultureInfo.InvariantCulture);
+                    List<int> Indices() => words.Skip(1).Take(int.Parse(words[0], CultureInfo.InvariantCulture))
+                        .Select(w => int.Parse(w, CultureInfo.InvariantCulture)).ToList();
 
                     switch (element.Name)
                     {
@@ -104,6 +104,7 @@ namespace Daldarix.Common.Graphics.Geometry
                                 mesh.TextureCoordinates[0].Tex2.Add(new Float2(Value(u), Value(v)));
                             break;
                         case "face":
+                            var indices = Indices();
                             if (indices.Count != 3)
                                 throw new InvalidDataException($"{path}: only triangles are read");
                             mesh.Faces.Add(new Int3(indices[0], indices[1], indices[2]));
@@ -111,7 +112,7 @@ namespace Daldarix.Common.Graphics.Geometry
                         case "tristrips":
                             if (mesh.FacesStrip.Count > 0)
                                 mesh.FacesStrip.Add(-1);
-                            mesh.FacesStrip.AddRange(indices);
+                            mesh.FacesStrip.AddRange(Indices());
                             break;
                     }
                 }
