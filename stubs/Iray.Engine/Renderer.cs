@@ -1,5 +1,5 @@
 // Stand-in for the engine module's renderer: one iteration takes a short fixed time and fills the
-// target through the native part (native/render.c) with the backplate colour of the scene's camera.
+// target through the native part (native/target.c) with the backplate colour of the scene's camera.
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;

@@ -304,8 +304,11 @@ void RenderTargetBuffer_StoreFromRenderTarget(Target *b, Target *t)
 int Renderer_RenderIteration(const char *scene, Target *t)
 {
     float color[4] = { 0, 0, 0, 0 };
+    unsigned char beauty[16];
+    int hdr = t && t->hdr;
     LOCK();
-    if (!db_kind(scene) || strcmp(db_kind(scene), "scene")) {
+    const char *kind = db_kind(scene);
+    if (!kind || strcmp(kind, "scene")) {
         UNLOCK();
         return -2;
     }
@@ -313,19 +316,22 @@ int Renderer_RenderIteration(const char *scene, Target *t)
     const char *backplate = db_field(camera, "backplate_color");
     if (backplate)
         sscanf(backplate, "%f %f %f %f", &color[0], &color[1], &color[2], &color[3]);
+    /* One Beauty pixel: four floats in HDR, four bytes of the colour clamped to 0..1 in LDR. */
+    for (int k = 0; k < 4; k++) {
+        float v = color[k] < 0 ? 0 : color[k] > 1 && !hdr ? 1 : color[k];
+        if (hdr)
+            memcpy(beauty + k * 4, &v, 4);
+        else
+            beauty[k] = (unsigned char)(v * 255 + 0.5f);
+    }
     for (int i = 0; t && i < t->count; i++) {
         Canvas *c = &t->canvases[i];
         size_t size = layer_size(t, c), pixel = (size_t)c->components * c->bytes;
+        int is_beauty = !strcmp(c->name, "Beauty");
         for (int l = 0; l < layer_count(t); l++) {
             memset(c->layers[l], 0, size);
-            for (size_t p = 0; !strcmp(c->name, "Beauty") && p < size; p += pixel)
-                for (int k = 0; k < 4; k++) {
-                    float v = color[k] < 0 ? 0 : color[k] > 1 && !t->hdr ? 1 : color[k];
-                    if (t->hdr)
-                        memcpy(c->layers[l] + p + k * 4, &v, 4);
-                    else
-                        c->layers[l][p + k] = (unsigned char)(v * 255 + 0.5f);
-                }
+            for (size_t p = 0; is_beauty && p < size; p += pixel)
+                memcpy(c->layers[l] + p, beauty, pixel);
         }
     }
     UNLOCK();
