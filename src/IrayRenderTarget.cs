@@ -123,11 +123,15 @@ namespace Daldarix.Raytrace.Iray.Adapter
 
         /// <summary>
         /// Each call allocates unmanaged memory for the name strings and for the pointer array, and
-        /// this method frees neither.
+        /// frees both once the native side has taken the names.
         /// </summary>
         public void SetMultiCanvases(RenderLayers renderLayers)
         {
-            NativeMethods.RenderTarget_SetMultiCanvases(Handle, RenderLayersToArrayOfStringStruct(renderLayers));
+            var canvasNames = RenderLayersToArrayOfStringStruct(renderLayers);
+            NativeMethods.RenderTarget_SetMultiCanvases(Handle, canvasNames);
+            for (int i = 0; i < canvasNames.Count; i++)
+                Marshal.FreeHGlobal(Marshal.ReadIntPtr(canvasNames.Strings, i * IntPtr.Size));
+            Marshal.FreeHGlobal(canvasNames.Strings);
         }
 
         public int Descaling
@@ -250,13 +254,17 @@ namespace Daldarix.Raytrace.Iray.Adapter
         }
 
         /// <summary>
-        /// The native target is disposed before the handle is destroyed, and this runs on every
-        /// call, even after a previous Dispose.
+        /// The native target is disposed before the handle is destroyed, and only while the handle
+        /// is not yet zero. The lock on this target waits for a render or a buffer copy that uses it.
         /// </summary>
         public void Dispose()
         {
-            DisposeTarget();
-            Dispose(true);
+            lock (this)
+            {
+                if (Handle != IntPtr.Zero)
+                    DisposeTarget();
+                Dispose(true);
+            }
             GC.SuppressFinalize(this);
         }
 

@@ -83,17 +83,21 @@ namespace Daldarix.Raytrace.Iray.Adapter
 
         /// <summary>
         /// Runs from the finalizer as well, so the native destructor is called no matter what
-        /// disposing is; the _disposed flag limits it to a single call.
+        /// disposing is; the _disposed flag limits it to a single call. It takes the lock on this
+        /// buffer, as StoreFromRenderTarget does, so a running copy finishes first.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
-            if (_disposed)
+            lock (this)
             {
-                return;
+                if (_disposed)
+                {
+                    return;
+                }
+                NativeMethods.RenderTargetBuffer_Destructor(Handle);
+                Handle = IntPtr.Zero;
+                _disposed = true;
             }
-            NativeMethods.RenderTargetBuffer_Destructor(Handle);
-            Handle = IntPtr.Zero;
-            _disposed = true;
         }
     }
 }

@@ -33,13 +33,14 @@ namespace Daldarix.Raytrace.Iray.Adapter.Tests
                 Assert.Equal("/wood/oak", api.AddShaderPath($@"D:\{id}\shaders\Assets\Materials\shaders\wood\oak.mdl"));
                 Assert.Equal("/metal/steel", api.AddShaderPath($@"D:\{id}\shaders\Assets\Materials\shaders\metal\steel.mdl"));
                 Assert.Equal("/oak", api.AddShaderPath($"{root}/wood/oak.mdl"));
+                Assert.Equal("/pine", api.AddShaderPath($@"{root}\Assets\Materials/pine.mdl"));
                 api.AddResourcePath($"{root}/textures");
                 api.LoadShaders();
                 export = Engine.Export(api);
             }
 
-            Assert.Contains($"shader_path \"D:\\{id}\\shaders\\Assets\\Materials\\shaders\"\nshader_path \"{root}/wood\"\nresource_path \"{root}/textures\"\n", export);
-            Assert.Equal(2, export.Split("shader_path").Length - 1);
+            Assert.Contains($"shader_path \"D:\\{id}\\shaders\\Assets\\Materials\\shaders\"\nshader_path \"{root}/wood\"\nshader_path \"{root}\\Assets\\Materials\"\nresource_path \"{root}/textures\"\n", export);
+            Assert.Equal(3, export.Split("shader_path").Length - 1);
         }
 
         [Fact]

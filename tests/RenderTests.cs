@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using Daldarix.Common.Base.Exceptions;
 using Daldarix.Common.Base.Renderer;
 using Daldarix.Common.Base.Types;
@@ -84,6 +85,21 @@ namespace Daldarix.Raytrace.Iray.Adapter.Tests
             Assert.True(renderer.BeginRender(target, false));
             renderer.Dispose();
             Assert.False(frames.TryTake(out _, 300));
+
+            // Disposed while the worker is inside the engine's render, which holds the target's
+            // lock: Dispose waits for the worker to leave it.
+            var second = api.CreateRenderer("scene", "iray", false);
+            second.BeginRender(target, true);
+            SpinWait.SpinUntil(() => !Monitor.TryEnter(target) || Release(target));
+            second.Dispose();
+            Assert.Equal(RendererStatus.Canceled, second.Status);
+        }
+
+        /// <summary>Releases a lock that the test took only to probe it; always false.</summary>
+        private static bool Release(object target)
+        {
+            Monitor.Exit(target);
+            return false;
         }
 
         [Fact]

@@ -114,8 +114,9 @@ namespace Daldarix.Raytrace.Iray.Adapter.Api
             if (string.IsNullOrEmpty(foundPath))
             {
                 // For paths under Assets\Materials, the root is cut at the last "shaders" segment,
-                // and the returned name is built from the text after that same segment.
-                if (shaderSearchPath.Contains(@"\Assets\Materials"))
+                // and the returned name is built from the text after that same segment. Without
+                // such a segment the path is registered by its directory, as any other path.
+                if (shaderSearchPath.Contains(@"\Assets\Materials") && shaderSearchPath.Contains("shaders"))
                 {
                     var splitSearchPath = shaderSearchPath.Split(new[] { "shaders" }, StringSplitOptions.None);
                     shaderSearchPath = shaderSearchPath.Substring(0, shaderSearchPath.LastIndexOf("shaders", StringComparison.Ordinal)) + "shaders";

@@ -99,7 +99,9 @@ namespace Daldarix.Raytrace.Iray.Adapter.Api
         /// <summary>
         /// Clearing asyncData.wait under the lock is what makes the worker thread return. It checks
         /// for null before waiting, after waking and after each render. Setting the handle first
-        /// releases a worker that is blocked in WaitOne.
+        /// releases a worker that is blocked in WaitOne. The worker is then joined, unless Dispose runs
+        /// on it from a FrameReady handler, so the native renderer is released only after the
+        /// worker has left its render; the wait handle is disposed after that.
         /// </summary>
         private void Dispose(bool disposing)
 		{
@@ -111,8 +113,10 @@ namespace Daldarix.Raytrace.Iray.Adapter.Api
 					{
 						// free managed resources
 						// Cancel render thread
+						EventWaitHandle wait;
 						lock (asyncData) 
 						{
+							wait = asyncData.wait;
 							if (asyncData.wait != null)
 							{
 								asyncData.wait.Set();
@@ -124,6 +128,10 @@ namespace Daldarix.Raytrace.Iray.Adapter.Api
 								_renderer.Cancel(true);
 							}
 						}
+
+						if (asyncData.thread != null && asyncData.thread != Thread.CurrentThread)
+							asyncData.thread.Join();
+						wait?.Dispose();
 
                         // Disposing is raised before the native renderer is released, so handlers
                         // can still reach it.
@@ -264,14 +272,13 @@ namespace Daldarix.Raytrace.Iray.Adapter.Api
                     asyncData.iTarget = iTarget;
                     asyncData.invalidate = invalidate;
 
+                    // The stopwatch runs only until the first frame. The worker then stops it and sets
+                    // it to null, so only the time to the first iteration is printed. It is started
+                    // before the worker is woken, so the worker cannot clear it first.
+                    _timer?.Start();
                     asyncData.wait.Set();
                 }
             }
-
-            // The stopwatch runs only until the first frame. The worker then stops it and sets it
-            // to null, so only the time to the first iteration is printed.
-            if (_timer != null)
-                _timer.Start();
                        
 			return true;
 		}
