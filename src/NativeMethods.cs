@@ -206,7 +206,7 @@ namespace Daldarix.Raytrace.Iray.Adapter
         public static extern void TransactionApi_ModifyInstance(IntPtr transactionApi, string instanceName, [In]InstanceStruct instance, IntPtr attributeSet);
 
         [DllImport(irayDll, EntryPoint = "TransactionApi_SetInstanceTransform", CharSet = CharSet.Ansi)]
-        public static extern void TransactionApi_SetInstanceTransform(IntPtr transactionApi, string instanceName, [In]InstanceTransformStruct instance);
+        public static extern void TransactionApi_SetInstanceTransform(IntPtr transactionApi, string instanceName, [In]InstanceTransformStruct instanceTransform);
 
         [DllImport(irayDll, EntryPoint = "TransactionApi_CreateLightProfile", CharSet = CharSet.Ansi)]
         public static extern void TransactionApi_CreateLightProfile(IntPtr transactionApi, string lightProfileName, string lightShaderName, string profileFilepath);
@@ -254,10 +254,10 @@ namespace Daldarix.Raytrace.Iray.Adapter
         public static extern void TransactionApi_ModifyMaterial(IntPtr transactionApi, string materialName, [In]MaterialStruct material, IntPtr attributeSet);
 
         [DllImport(irayDll, EntryPoint = "TransactionApi_DeclareShaderGraph", CharSet = CharSet.Ansi)]
-        public static extern void TransactionApi_DeclareShaderGraph(IntPtr transactionApi, string materialName, [In]ShaderGraphStruct material, IntPtr attributeSet);
+        public static extern void TransactionApi_DeclareShaderGraph(IntPtr transactionApi, string graphName, [In]ShaderGraphStruct shaderGraph, IntPtr attributeSet);
 
         [DllImport(irayDll, EntryPoint = "TransactionApi_ModifyShaderGraph", CharSet = CharSet.Ansi)]
-        public static extern void TransactionApi_ModifyShaderGraph(IntPtr transactionApi, string materialName, [In]ShaderGraphStruct material, IntPtr attributeSet);
+        public static extern void TransactionApi_ModifyShaderGraph(IntPtr transactionApi, string graphName, [In]ShaderGraphStruct shaderGraph, IntPtr attributeSet);
 
         /// <summary>
         /// The pointer is passed by value, so the native side fills the memory it points to and
@@ -395,7 +395,7 @@ namespace Daldarix.Raytrace.Iray.Adapter
         public static extern void RenderTarget_GetPixelFormat(IntPtr renderTarget, int canvasIndex, out IntPtr pixelFormat);
 
         [DllImport(irayDll, EntryPoint = "RenderTarget_IsHdr", CharSet = CharSet.Ansi)]
-        public static extern bool RenderTarget_IsHdr(IntPtr renderTargetBuffer);
+        public static extern bool RenderTarget_IsHdr(IntPtr renderTarget);
 
         [DllImport(irayDll, EntryPoint = "RenderTarget_GetToonEnabled", CharSet = CharSet.Ansi)]
         public static extern bool RenderTarget_GetToonEnabled(IntPtr renderTarget);

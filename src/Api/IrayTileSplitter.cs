@@ -12,12 +12,12 @@ namespace Daldarix.Raytrace.Iray.Adapter.Api
     /// </summary>
     internal class IrayTileSplitter : ITileSplitter
     {
-        public List<Tile> SplitTiles(TilingStrategy strategy, Int2 resoluition)
+        public List<Tile> SplitTiles(TilingStrategy strategy, Int2 resolution)
         {
             var tile = new Tile
             {
                 bl = new Int2(0, 0),
-                tr = new Int2(resoluition.X - 1, resoluition.Y - 1)
+                tr = new Int2(resolution.X - 1, resolution.Y - 1)
             };
 
             return new List<Tile> {tile};

@@ -208,12 +208,12 @@ namespace Daldarix.Raytrace.Iray.Adapter.Api
             NativeMethods.DeleteUnmanagedAttributeSet(attr);
         }
 
-        public void SetInstanceTransform(string instanceName, InstanceTransform instance)
+        public void SetInstanceTransform(string instanceName, InstanceTransform instanceTransform)
         {
             NativeMethods.TransactionApi_SetInstanceTransform(
                 handle,
                 instanceName,
-                instance.ToStruct());
+                instanceTransform.ToStruct());
         }
 
         public void CreateLightProfile(string lightProfileName, string lightShaderName, string profileFilepath)
@@ -249,25 +249,25 @@ namespace Daldarix.Raytrace.Iray.Adapter.Api
             NativeMethods.DeleteUnmanagedAttributeSet(attr);
         }
 
-        public void DeclareDecal(string DecalName, Decal Decal)
+        public void DeclareDecal(string decalName, Decal decal)
         {
-            IntPtr attr = NativeMethods.CreateUnmanagedAttributeSet(Decal);
+            IntPtr attr = NativeMethods.CreateUnmanagedAttributeSet(decal);
             NativeMethods.TransactionApi_DeclareDecal(
                 handle,
-                DecalName,
-                Decal.ToStruct(),
+                decalName,
+                decal.ToStruct(),
                 attr);
 
             NativeMethods.DeleteUnmanagedAttributeSet(attr);
         }
 
-        public void ModifyDecal(string DecalName, Decal Decal)
+        public void ModifyDecal(string decalName, Decal decal)
         {
-            IntPtr attr = NativeMethods.CreateUnmanagedAttributeSet(Decal);
+            IntPtr attr = NativeMethods.CreateUnmanagedAttributeSet(decal);
             NativeMethods.TransactionApi_ModifyDecal(
                 handle,
-                DecalName,
-                Decal.ToStruct(),
+                decalName,
+                decal.ToStruct(),
                 attr);
 
             NativeMethods.DeleteUnmanagedAttributeSet(attr);

@@ -146,7 +146,7 @@ namespace Daldarix.Common.Interfaces.Raytrace
     /// <summary>Splits an image into tiles.</summary>
     public interface ITileSplitter
     {
-        List<Tile> SplitTiles(TilingStrategy strategy, Int2 resoluition);
+        List<Tile> SplitTiles(TilingStrategy strategy, Int2 resolution);
     }
 
     /// <summary>The renderer back-end as the host uses it.</summary>
@@ -240,12 +240,12 @@ namespace Daldarix.Common.Interfaces.Raytrace
         void SetBackplateColor(string cameraName, float r, float g, float b, float a);
         void DeclareInstance(string instanceName, Instance instance);
         void ModifyInstance(string instanceName, Instance instance);
-        void SetInstanceTransform(string instanceName, InstanceTransform instance);
+        void SetInstanceTransform(string instanceName, InstanceTransform instanceTransform);
         void CreateLightProfile(string lightProfileName, string lightShaderName, string profileFilepath);
         void DeclareOptions(string optionsName, Options options);
         void ModifyOptions(string optionsName, Options options);
-        void DeclareDecal(string DecalName, Decal Decal);
-        void ModifyDecal(string DecalName, Decal Decal);
+        void DeclareDecal(string decalName, Decal decal);
+        void ModifyDecal(string decalName, Decal decal);
         void DeclareProjector(string projectorName, string instanceName, string coordinateTransformShaderName);
         void SetCameraShutterTime(string optionsName, float minTime, float maxTime);
         void DeclareShader(string functionName, Function function);
