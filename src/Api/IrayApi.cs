@@ -126,10 +126,10 @@ namespace Daldarix.Raytrace.Iray.Adapter.Api
                     return Path.ChangeExtension(splitSearchPath.Last(), null).Replace(keyPath, null).Replace(@"\", "/");
                 }
 
-                string directorypath = Path.GetDirectoryName(shaderSearchPath);
-                Asset.MdlModuleLoadSave.ShaderPathList.Add(directorypath);
-                NativeMethods.Api_AddShaderPath(directorypath);
-                return Path.ChangeExtension(shaderSearchPath, null).Replace(directorypath, null).Replace(@"\", "/");
+                string directoryPath = Path.GetDirectoryName(shaderSearchPath);
+                Asset.MdlModuleLoadSave.ShaderPathList.Add(directoryPath);
+                NativeMethods.Api_AddShaderPath(directoryPath);
+                return Path.ChangeExtension(shaderSearchPath, null).Replace(directoryPath, null).Replace(@"\", "/");
             }
             else
             {

@@ -300,16 +300,16 @@ namespace Daldarix.Raytrace.Iray.Adapter.Api
 
                     // The request is copied under the lock, so BeginRender can store a new one
                     // while this render runs.
-                    AsyncData a = new AsyncData();
+                    AsyncData request = new AsyncData();
 
                     lock (asyncData)
                     {
-                        a.status = asyncData.status;
-                        a.iTarget = asyncData.iTarget;
-                        a.invalidate = asyncData.invalidate;
+                        request.status = asyncData.status;
+                        request.iTarget = asyncData.iTarget;
+                        request.invalidate = asyncData.invalidate;
                     }
 
-                    RenderResult rr = Render(a.iTarget, a.invalidate);
+                    RenderResult result = Render(request.iTarget, request.invalidate);
 
                     // The check is repeated after the render, so no FrameReady is raised after
                     // Dispose has cleared the handle.
@@ -318,13 +318,13 @@ namespace Daldarix.Raytrace.Iray.Adapter.Api
 
                     if (_timer != null)
                     {
-                        var d = Math.Round((double)_timer.ElapsedTicks / Stopwatch.Frequency, 3);
+                        var seconds = Math.Round((double)_timer.ElapsedTicks / Stopwatch.Frequency, 3);
                         _timer.Stop();
                         _timer = null;
-                        Console.Out.WriteLine("Time to first iteration: " + d.ToString() );
+                        Console.Out.WriteLine("Time to first iteration: " + seconds.ToString() );
                     }
 
-                    FrameReady?.Invoke(this, rr == RenderResult.Error ? new FrameReadyEventArgs(LastError) : new FrameReadyEventArgs(rr));
+                    FrameReady?.Invoke(this, result == RenderResult.Error ? new FrameReadyEventArgs(LastError) : new FrameReadyEventArgs(result));
                 }
             }
         }
@@ -344,7 +344,7 @@ namespace Daldarix.Raytrace.Iray.Adapter.Api
 					Iterations = 0;
                 }
 				
-                if (!(iTarget is IrayRenderTarget iTargetBitmap))
+                if (!(iTarget is IrayRenderTarget irayTarget))
                 {
 					log.ErrorFormat("Invalid RenderTarget");
 					LastError = new RendererException("Invalid RenderTarget");
@@ -359,7 +359,7 @@ namespace Daldarix.Raytrace.Iray.Adapter.Api
 				lock (iTarget)
 				{
                     Status = RendererStatus.Rendering;
-					result = renderer.Render(iTargetBitmap.Handle, invalidate);
+					result = renderer.Render(irayTarget.Handle, invalidate);
 				}
 
 				lock (asyncData)

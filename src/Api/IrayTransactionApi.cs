@@ -370,16 +370,16 @@ namespace Daldarix.Raytrace.Iray.Adapter.Api
         /// </summary>
         public void ProcessMDLDistiller(string materialInstanceName, int distillerTextureWidth, int distillerTextureHeight, ref MDLDistillerData mdlDistillerData)
         {
-            IntPtr mdlDatadistillerPtr = NativeMethods.CreateMDLDistiller();
+            IntPtr mdlDistillerDataPtr = NativeMethods.CreateMDLDistiller();
             NativeMethods.TransactionApi_ProcessMDLDistiller(
                 handle,
                 materialInstanceName,
                 distillerTextureWidth,
                 distillerTextureHeight,
-                mdlDatadistillerPtr
+                mdlDistillerDataPtr
                 );
-            mdlDistillerData = (MDLDistillerData)System.Runtime.InteropServices.Marshal.PtrToStructure(mdlDatadistillerPtr, typeof(MDLDistillerData));
-            NativeMethods.DeleteMDLDistiller(mdlDatadistillerPtr);
+            mdlDistillerData = (MDLDistillerData)System.Runtime.InteropServices.Marshal.PtrToStructure(mdlDistillerDataPtr, typeof(MDLDistillerData));
+            NativeMethods.DeleteMDLDistiller(mdlDistillerDataPtr);
         }
 
         public void ModifyTriangleMeshDisplacability(string meshName, bool displacable)
