@@ -23,13 +23,13 @@ namespace Daldarix.Raytrace.Iray.Adapter
         /// </summary>
         private static Dictionary<string, PixelFormats> _pixelFormats = new Dictionary<string, PixelFormats>()
         {
-            { "Rgb", Daldarix.Common.Interfaces.Raytrace.PixelFormats.Rgb },
-            { "Rgba", Daldarix.Common.Interfaces.Raytrace.PixelFormats.Rgba },
-            { "Rgb_fp", Daldarix.Common.Interfaces.Raytrace.PixelFormats.Rgbfp },
-            { "Color", Daldarix.Common.Interfaces.Raytrace.PixelFormats.Color },
-            { "Float32", Daldarix.Common.Interfaces.Raytrace.PixelFormats.Float32 },
-            { "Depth_Float32", Daldarix.Common.Interfaces.Raytrace.PixelFormats.DepthFloat32 },
-            { "Float32<3>", Daldarix.Common.Interfaces.Raytrace.PixelFormats.Float32Vector3 },
+            { "Rgb", PixelFormats.Rgb },
+            { "Rgba", PixelFormats.Rgba },
+            { "Rgb_fp", PixelFormats.Rgbfp },
+            { "Color", PixelFormats.Color },
+            { "Float32", PixelFormats.Float32 },
+            { "Depth_Float32", PixelFormats.DepthFloat32 },
+            { "Float32<3>", PixelFormats.Float32Vector3 },
         };
 
          /// <summary>
@@ -274,7 +274,7 @@ namespace Daldarix.Raytrace.Iray.Adapter
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
-            using (DebugExtensions.Scope(log))
+            using (log.Scope())
             {
 
                 if (!disposed)
@@ -300,7 +300,7 @@ namespace Daldarix.Raytrace.Iray.Adapter
             {
                 return format;
             }
-            return Daldarix.Common.Interfaces.Raytrace.PixelFormats.Rgba;
+            return PixelFormats.Rgba;
         }
 
         /// <summary>

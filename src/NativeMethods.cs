@@ -734,8 +734,7 @@ namespace Daldarix.Raytrace.Iray.Adapter
                 var val = (string)value;
                 // The string is converted to ANSI, so characters outside the current code page are
                 // replaced during conversion.
-                var unmanagedString = Marshal.StringToHGlobalAnsi(val);
-                return unmanagedString;
+                return Marshal.StringToHGlobalAnsi(val);
             }
             if (type == typeof(string[]))
             {
@@ -744,8 +743,7 @@ namespace Daldarix.Raytrace.Iray.Adapter
                 // example, {"a", "b"} becomes "a\nb". An element that itself contains a newline
                 // cannot be told apart from two elements, and an empty array becomes an empty
                 // string.
-                var unmanagedString = Marshal.StringToHGlobalAnsi(String.Join("\n", val));
-                return unmanagedString;
+                return Marshal.StringToHGlobalAnsi(String.Join("\n", val));
             }
             if (type == typeof(MdlEnum))
             {
@@ -763,8 +761,7 @@ namespace Daldarix.Raytrace.Iray.Adapter
                 var val = (Ref)value;
                 if (val.Reference != null)
                 {
-                    var unmanagedString = Marshal.StringToHGlobalAnsi(val.Reference);
-                    return unmanagedString;
+                    return Marshal.StringToHGlobalAnsi(val.Reference);
                 }
                 // A Ref with a null Reference still gets the Ref type tag, but its value pointer
                 // is IntPtr.Zero.
@@ -944,7 +941,7 @@ namespace Daldarix.Raytrace.Iray.Adapter
             /// <summary>
             /// The enum is sent as its underlying integer value.
             /// </summary>
-            public Daldarix.Common.Interfaces.Raytrace.Data.Decal.DecalFaceTypes faces;
+            public Decal.DecalFaceTypes faces;
             [MarshalAs(UnmanagedType.LPStr)]
             public String projectionReference;
         }
@@ -1018,8 +1015,8 @@ namespace Daldarix.Raytrace.Iray.Adapter
         /// </summary>
         public struct LightStruct
         {
-            public Daldarix.Common.Interfaces.Raytrace.Data.Light.LightTypes LightType;
-            public Daldarix.Common.Interfaces.Raytrace.Data.Light.LightShapes LightShape;
+            public Light.LightTypes LightType;
+            public Light.LightShapes LightShape;
             public Double AreaSize;
             public Double x;
             public Double y;

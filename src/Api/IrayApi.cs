@@ -120,10 +120,9 @@ namespace Daldarix.Raytrace.Iray.Adapter.Api
                 {
                     var splitSearchPath = shaderSearchPath.Split(new[] { "shaders" }, StringSplitOptions.None);
                     shaderSearchPath = shaderSearchPath.Substring(0, shaderSearchPath.LastIndexOf("shaders", StringComparison.Ordinal)) + "shaders";
-                    var keyPath = shaderSearchPath;
-                    Asset.MdlModuleLoadSave.ShaderPathList.Add(keyPath);
-                    NativeMethods.Api_AddShaderPath(keyPath);
-                    return Path.ChangeExtension(splitSearchPath.Last(), null).Replace(keyPath, null).Replace(@"\", "/");
+                    Asset.MdlModuleLoadSave.ShaderPathList.Add(shaderSearchPath);
+                    NativeMethods.Api_AddShaderPath(shaderSearchPath);
+                    return Path.ChangeExtension(splitSearchPath.Last(), null).Replace(shaderSearchPath, null).Replace(@"\", "/");
                 }
 
                 string directoryPath = Path.GetDirectoryName(shaderSearchPath);

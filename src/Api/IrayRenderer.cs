@@ -321,7 +321,7 @@ namespace Daldarix.Raytrace.Iray.Adapter.Api
                         var seconds = Math.Round((double)_timer.ElapsedTicks / Stopwatch.Frequency, 3);
                         _timer.Stop();
                         _timer = null;
-                        Console.Out.WriteLine("Time to first iteration: " + seconds.ToString() );
+                        Console.Out.WriteLine("Time to first iteration: " + seconds);
                     }
 
                     FrameReady?.Invoke(this, result == RenderResult.Error ? new FrameReadyEventArgs(LastError) : new FrameReadyEventArgs(result));

@@ -378,7 +378,7 @@ namespace Daldarix.Raytrace.Iray.Adapter.Api
                 distillerTextureHeight,
                 mdlDistillerDataPtr
                 );
-            mdlDistillerData = (MDLDistillerData)System.Runtime.InteropServices.Marshal.PtrToStructure(mdlDistillerDataPtr, typeof(MDLDistillerData));
+            mdlDistillerData = System.Runtime.InteropServices.Marshal.PtrToStructure<MDLDistillerData>(mdlDistillerDataPtr);
             NativeMethods.DeleteMDLDistiller(mdlDistillerDataPtr);
         }
 
